@@ -75,11 +75,12 @@ namespace RaftDurability.Tests
         [Fact]
         public void HostSendsItsSettingsOnlyToThePlayerInTheRoom()
         {
-            var output = Run(["host", "player p2", "send-world p2", "message p2 " + Request, "send-world p3"], Cfg("0.5", "2"));
+            var output = Run(["host", "player p2", "player p4", "send-world p2", "message p2 " + Request, "send-world p3"], Cfg("0.5", "2"));
             var sent = "PlayFab: sent 15 bytes to p2: " + HalfAndDouble;
             Assert.Equal(2, Count(output, sent));
             Assert.True(output.IndexOf(sent) < output.IndexOf("Game: sending the world to p2."));
             Assert.DoesNotContain("to p3:", output);
+            Assert.DoesNotContain("to p4:", output);
             Assert.DoesNotContain("Game: message", output);
         }
 
