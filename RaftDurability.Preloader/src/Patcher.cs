@@ -14,23 +14,23 @@ namespace RaftDurability.Preloader
 
         public static void Patch(AssemblyDefinition assembly)
         {
-            var m = assembly.MainModule;
+            var module = assembly.MainModule;
             // The added type doubles as a marker, so a second run fails here instead of hooking
             // twice.
-            if (m.GetType("RaftDurability.GameCallbacks") != null)
+            if (module.GetType("RaftDurability.GameCallbacks") != null)
                 throw new InvalidOperationException("Raft Durability callbacks already exist. Remove duplicate patchers.");
 
-            var hot = Find(m, "PlayerInventory", "RemoveDurabillityFromHotSlot");
-            var equip = Find(m, "PlayerInventory", "RemoveDurabillityFromEquipment");
+            var hot = Find(module, "PlayerInventory", "RemoveDurabillityFromHotSlot");
+            var equip = Find(module, "PlayerInventory", "RemoveDurabillityFromEquipment");
             var wear = new[] {
-                Find(m, "Equipment_ArmorPiece", "RemoveDurability"),
-                Find(m, "Equipment_AirBottle", "UpdateEquipment"),
-                Find(m, "Equipment_Flipper", "UpdateEquipment"),
-                Find(m, "Equipment_HeadLight", "UpdateEquipment") };
-            var load = Find(m, "GameManager", "OnWorldRecieved");
-            var cleanup = Find(m, "Raft_Network", "CleanupState");
-            var send = Find(m, "Raft_Network", "SendWorld");
-            var msg = Find(m, "Raft_Network", "OnDataMessageReceived");
+                Find(module, "Equipment_ArmorPiece", "RemoveDurability"),
+                Find(module, "Equipment_AirBottle", "UpdateEquipment"),
+                Find(module, "Equipment_Flipper", "UpdateEquipment"),
+                Find(module, "Equipment_HeadLight", "UpdateEquipment") };
+            var load = Find(module, "GameManager", "OnWorldRecieved");
+            var cleanup = Find(module, "Raft_Network", "CleanupState");
+            var send = Find(module, "Raft_Network", "SendWorld");
+            var msg = Find(module, "Raft_Network", "OnDataMessageReceived");
             // The inserted IL depends on these shapes: a bool-returning hot-slot method taking one
             // int, and a message handler whose fourth parameter is uint.
             if (hot.ReturnType.MetadataType != MetadataType.Boolean || hot.Parameters.Count != 1 ||
@@ -47,37 +47,37 @@ namespace RaftDurability.Preloader
             var wearIncrement = wear.Select(m => FindCall(m, "Slot", "IncrementUses", "System.Int32", "System.Boolean")).ToArray();
             // Expands short branch and argument forms so offsets and operands still fit once
             // instructions are inserted.
-            foreach (var body in new[] { hot, equip, load, cleanup, send, msg }.Concat(wear)) body.Body.SimplifyMacros();
+            foreach (var method in new[] { hot, equip, load, cleanup, send, msg }.Concat(wear)) method.Body.SimplifyMacros();
 
-            var type = new TypeDefinition("RaftDurability", "GameCallbacks",
-                Mono.Cecil.TypeAttributes.Public | Mono.Cecil.TypeAttributes.Abstract | Mono.Cecil.TypeAttributes.Sealed,
-                m.TypeSystem.Object);
-            m.Types.Add(type);
+            var callbacks = new TypeDefinition("RaftDurability", "GameCallbacks",
+                TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed,
+                module.TypeSystem.Object);
+            module.Types.Add(callbacks);
             // With no delegate set, the amount comes back unchanged.
-            var scale = AddCallback(type, "ScaleToolDurability", m.TypeSystem.Int32, new[] { hot.DeclaringType, m.TypeSystem.Int32 }, il => il.Emit(OpCodes.Ldarg_1));
-            var local = new VariableDefinition(m.TypeSystem.Int32);
-            hot.Body.Variables.Add(local);
+            var toolScale = AddCallback(callbacks, "ScaleToolDurability", module.TypeSystem.Int32, new[] { hot.DeclaringType, module.TypeSystem.Int32 }, il => il.Emit(OpCodes.Ldarg_1));
+            var scaled = new VariableDefinition(module.TypeSystem.Int32);
+            hot.Body.Variables.Add(scaled);
             var il = hot.Body.GetILProcessor();
             // Before the call, the stack holds this and the amount. ScaleToolDurability consumes
             // both, so the scaled amount is parked in a local and this is reloaded to rebuild the
             // argument pair.
-            foreach (var instruction in new[] { Instruction.Create(OpCodes.Call, scale), Instruction.Create(OpCodes.Stloc, local),
-                Instruction.Create(OpCodes.Ldarg_0), Instruction.Create(OpCodes.Ldloc, local) })
+            foreach (var instruction in new[] { Instruction.Create(OpCodes.Call, toolScale), Instruction.Create(OpCodes.Stloc, scaled),
+                Instruction.Create(OpCodes.Ldarg_0), Instruction.Create(OpCodes.Ldloc, scaled) })
                 il.InsertBefore(hotRemove, instruction);
 
-            var equipScale = AddCallback(type, "ScaleEquipmentDurability", m.TypeSystem.Int32, new[] { m.GetType("Slot"), m.TypeSystem.Int32 }, il => il.Emit(OpCodes.Ldarg_1));
-            var deltaScale = AddCallback(type, "ScaleEquipmentDelta", m.TypeSystem.Int32, new[] { m.GetType("Slot"), m.TypeSystem.Int32 }, il => il.Emit(OpCodes.Ldarg_1));
+            var equipScale = AddCallback(callbacks, "ScaleEquipmentDurability", module.TypeSystem.Int32, new[] { module.GetType("Slot"), module.TypeSystem.Int32 }, il => il.Emit(OpCodes.Ldarg_1));
+            var deltaScale = AddCallback(callbacks, "ScaleEquipmentDelta", module.TypeSystem.Int32, new[] { module.GetType("Slot"), module.TypeSystem.Int32 }, il => il.Emit(OpCodes.Ldarg_1));
             ScaleSlotCall(equip, equipRemove, equipScale, false);
             for (var i = 0; i < wear.Length; i++) ScaleSlotCall(wear[i], wearIncrement[i], deltaScale, true);
 
-            InsertAtReturns(load, AddCallback(type, "WorldReceived", m.TypeSystem.Void, Array.Empty<TypeReference>()));
-            InsertAtReturns(cleanup, AddCallback(type, "SessionReset", m.TypeSystem.Void, Array.Empty<TypeReference>()));
-            var sendCallback = AddCallback(type, "SendWorld", m.TypeSystem.Void, new[] { send.Parameters[0].ParameterType });
+            InsertAtReturns(load, AddCallback(callbacks, "WorldReceived", module.TypeSystem.Void, Array.Empty<TypeReference>()));
+            InsertAtReturns(cleanup, AddCallback(callbacks, "SessionReset", module.TypeSystem.Void, Array.Empty<TypeReference>()));
+            var sendCallback = AddCallback(callbacks, "SendWorld", module.TypeSystem.Void, new[] { send.Parameters[0].ParameterType });
             // Ldarg_1 is the first declared parameter, since argument 0 is this.
             InsertEntry(send, Instruction.Create(OpCodes.Ldarg_1), Instruction.Create(OpCodes.Call, sendCallback));
             // With no delegate set, this returns true, so the packet goes on to the original
             // handler.
-            var receiveCallback = AddCallback(type, "ReceivePacket", m.TypeSystem.Boolean,
+            var receiveCallback = AddCallback(callbacks, "ReceivePacket", module.TypeSystem.Boolean,
                 new[] { msg.DeclaringType, msg.Parameters[1].ParameterType, msg.Parameters[2].ParameterType, msg.Parameters[3].ParameterType },
                 il => il.Emit(OpCodes.Ldc_I4_1));
             // Captured before insertion so the branches below target the original body.
@@ -115,9 +115,9 @@ namespace RaftDurability.Preloader
 
         private static void ScaleSlotCall(MethodDefinition owner, Instruction call, MethodReference scale, bool hasTrailingBoolean)
         {
-            var local = new VariableDefinition(owner.Module.TypeSystem.Int32);
-            owner.Body.Variables.Add(local);
-            var instructions = new System.Collections.Generic.List<Instruction>();
+            var amount = new VariableDefinition(owner.Module.TypeSystem.Int32);
+            owner.Body.Variables.Add(amount);
+            var instructions = new List<Instruction>();
             VariableDefinition flag = null;
             // The flag, when there is one, and the amount are popped into locals so the slot
             // beneath can be duplicated as the callback's first argument. Afterwards the stack
@@ -128,9 +128,9 @@ namespace RaftDurability.Preloader
                 owner.Body.Variables.Add(flag);
                 instructions.Add(Instruction.Create(OpCodes.Stloc, flag));
             }
-            instructions.Add(Instruction.Create(OpCodes.Stloc, local));
+            instructions.Add(Instruction.Create(OpCodes.Stloc, amount));
             instructions.Add(Instruction.Create(OpCodes.Dup));
-            instructions.Add(Instruction.Create(OpCodes.Ldloc, local));
+            instructions.Add(Instruction.Create(OpCodes.Ldloc, amount));
             instructions.Add(Instruction.Create(OpCodes.Call, scale));
             if (flag != null) instructions.Add(Instruction.Create(OpCodes.Ldloc, flag));
             foreach (var instruction in instructions) owner.Body.GetILProcessor().InsertBefore(call, instruction);

@@ -26,14 +26,14 @@ namespace RaftDurability
         readonly ConfigFile config;
         readonly ManualLogSource logger;
         readonly List<FieldInfo> boundFields = new List<FieldInfo>();
-        readonly ConfigEntry<float> loss;
+        readonly ConfigEntry<float> toolLoss;
         readonly ConfigEntry<float> equipmentLoss;
         DurabilityRuntime(
             ConfigFile config, ManualLogSource logger)
         {
             this.config = config;
             this.logger = logger;
-            loss = config.Bind("Durability", "ToolLossMultiplier", 1f,
+            toolLoss = config.Bind("Durability", "ToolLossMultiplier", 1f,
                 new ConfigDescription(
                     "Tool durability consumption: 0 = no loss, 0.5 = half loss, " +
                     "1 = vanilla, 2 = double loss. Host settings load per world at " +
@@ -114,7 +114,7 @@ namespace RaftDurability
             // world.
             config.Reload();
             DurabilitySettings settings = new DurabilitySettings(
-                ToPercent(loss.Value), ToPercent(equipmentLoss.Value));
+                ToPercent(toolLoss.Value), ToPercent(equipmentLoss.Value));
             logger.LogInfo(string.Format(
                 "Host settings loaded: tool durability loss {0:0.##}x, equipment {1:0.##}x.",
                 settings.Tool / 100f, settings.Equipment / 100f));

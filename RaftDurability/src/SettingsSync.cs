@@ -123,19 +123,19 @@ namespace RaftDurability
         internal static bool ReceivePacket(Raft_Network network,
             PlayFabPlayer from, IntPtr ptr, uint size)
         {
-            int percent;
+            int tool;
             int equipment;
             // Returns true for any packet not in this format, and false for every settings packet,
             // including those ignored below.
-            if (!SettingsPacket.TryRead(ptr, size, out percent, out equipment))
+            if (!SettingsPacket.TryRead(ptr, size, out tool, out equipment))
                 return true;
             if (!network.IsConnectedToHost || GameManager.IsLeavingGame)
                 return false;
             Network_UserId sender = (Network_UserId)from.EntityKey.Id;
             DurabilitySettings packetSettings = new DurabilitySettings(
-                percent, equipment);
+                tool, equipment);
             if (Raft_Network.IsHost &&
-                percent == SettingsPacket.Request &&
+                tool == SettingsPacket.Request &&
                 equipment == SettingsPacket.Request)
             {
                 SendTo(sender, SettingsPacket.Create(
