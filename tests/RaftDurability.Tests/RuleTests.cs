@@ -8,7 +8,7 @@ using static RaftDurability.Tests.HostRun;
 
 namespace RaftDurability.Tests
 {
-    /// <summary>The rules, branches and error paths the jobs rest on.</summary>
+    /// <summary>The rules, branches and error paths those tests rest on.</summary>
     public class RuleTests
     {
         [Fact]
@@ -71,10 +71,10 @@ namespace RaftDurability.Tests
         [Fact]
         public void PatcherRefusesASecondPatchAndAnUnsupportedSignature()
         {
-            using var patched = JobTests.ReadGame();
+            using var patched = FeatureTests.ReadGame();
             Patcher.Patch(patched);
             Assert.Contains("callbacks already exist", Assert.Throws<InvalidOperationException>(() => Patcher.Patch(patched)).Message);
-            using var other = JobTests.ReadGame();
+            using var other = FeatureTests.ReadGame();
             var module = other.MainModule;
             module.GetType("Raft_Network").Methods.Single(m => m.Name == "OnDataMessageReceived").Parameters[3].ParameterType = module.TypeSystem.Int32;
             Assert.Contains("Unsupported", Assert.Throws<InvalidOperationException>(() => Patcher.Patch(other)).Message);

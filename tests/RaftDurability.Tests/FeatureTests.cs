@@ -7,8 +7,8 @@ using static RaftDurability.Tests.HostRun;
 
 namespace RaftDurability.Tests
 {
-    /// <summary>One test a job of JOBS.md, through the host program.</summary>
-    public class JobTests
+    /// <summary>One test for each thing the plug-in does, through the host program.</summary>
+    public class FeatureTests
     {
         internal static AssemblyDefinition ReadGame() =>
             AssemblyDefinition.ReadAssembly(Path.Combine(System.AppContext.BaseDirectory, "game", Patcher.TargetDLLs.Single()));
