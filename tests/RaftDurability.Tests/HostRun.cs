@@ -9,6 +9,8 @@ namespace RaftDurability.Tests
     /// <summary>Runs the stand-in host program as a user would, each run in a fresh process and folder.</summary>
     static class HostRun
     {
+        /// <summary>Where the plug-in's .cfg lies below the folder the game runs in.</summary>
+        internal const string ConfigPath = "BepInEx/config/dev.zaldanix.raftdurability.cfg";
         internal const string Header = "E026010100000059444D02";
         internal const string Request = Header + "FFFFFFFF";
         /// <summary>Tool 0.5x, equipment 2x.</summary>
@@ -24,7 +26,7 @@ namespace RaftDurability.Tests
         internal static string Run(string[] commands, string cfg = null, string edit = null, string argument = null)
         {
             var folder = Directory.CreateTempSubdirectory().FullName;
-            var path = Path.Combine(folder, "BepInEx", "config", "dev.zaldanix.raftdurability.cfg");
+            var path = Path.Combine(folder, ConfigPath);
             if (cfg != null)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));

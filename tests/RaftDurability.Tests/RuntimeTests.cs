@@ -3,6 +3,7 @@ using System.IO;
 using RaftDurability.Host;
 using UnityEngine;
 using Xunit;
+using static RaftDurability.Tests.HostRun;
 
 namespace RaftDurability.Tests
 {
@@ -12,8 +13,6 @@ namespace RaftDurability.Tests
     /// </summary>
     public class RuntimeTests
     {
-        const string ConfigPath = "BepInEx/config/dev.zaldanix.raftdurability.cfg";
-
         static RuntimeTests()
         {
             Program.Preload(true);
